@@ -1,0 +1,13 @@
+using System.Windows;
+using Common;
+using System.Windows.Threading;
+
+namespace T2Xpert
+{
+    /// <summary>
+    /// Xaml에 대한 상호 작용 논리
+    /// </summary>
+    public partial class App : Application
+    {
+    }
+}

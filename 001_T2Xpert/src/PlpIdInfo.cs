@@ -1,0 +1,44 @@
+using High5;
+using Microsoft.Research.DynamicDataDisplay;
+using Microsoft.Research.DynamicDataDisplay.Common;
+using Microsoft.Research.DynamicDataDisplay.Common.Auxiliary;
+using Microsoft.Research.DynamicDataDisplay.DataSources;
+using Microsoft.Research.DynamicDataDisplay.Markers.DataSources;
+using Microsoft.Research.DynamicDataDisplay.Navigation;
+using Microsoft.Research.DynamicDataDisplay.PointMarkers;
+using System;
+using System.Windows;
+using System.Windows.Media.Effects;
+using System.Windows.Threading;
+using static High5.Result;
+
+namespace T2Xpert
+{
+    /// <summary>
+    /// One received physical-layer data pipe: its id, group id, type and index.
+    /// </summary>
+    public class PlpIdInfo
+    {
+        #region public properties
+        public PlpIdInfo()
+        {
+        }
+
+        /// <summary>
+        /// Stores the values unchanged; none is range-checked.
+        /// </summary>
+        public PlpIdInfo(int plpId, int groupId, int type, int plpIdx)
+        {
+            PlpId = plpId;
+            GroupId = groupId;
+            Type = type;
+            PlpIdx = plpIdx;
+        }
+
+        public int PlpId { get; set; }
+        public int GroupId { get; set; }
+        public int Type { get; set; }
+        public int PlpIdx { get; set; }
+        #endregion
+    }
+}

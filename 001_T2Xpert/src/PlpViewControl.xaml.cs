@@ -1,0 +1,19 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Ink;
+using System.Windows.Media.Animation;
+
+namespace T2Xpert
+{
+    public partial class PlpViewControl : UserControl
+    {
+        /// <summary>
+        /// Hosts the list view of the received physical-layer data pipes.
+        /// </summary>
+        public PlpViewControl()
+        {
+            // Required to initialize variables
+            InitializeComponent();
+        }
+    }
+}
