@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Threading;
 using DTAPINET;
-using DvbDecWrapper;
+using DVBDECWRAPPER;
 namespace T2Xpert
 {
     /// <summary>

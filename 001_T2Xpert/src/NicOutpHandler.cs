@@ -94,7 +94,7 @@ namespace T2Xpert
 
                 // Set transmit control -> Idle
                 DtIpPars ip_pars = new DtIpPars();
-                if (_tsOut.SetTxControl(1) != DTAPI_RESULT.OK)
+                if (_tsOut.SetTxControl(1) != DTAPI_RESULT.DTAPI_OK)
                 {
                     return;
                 }
@@ -112,26 +112,26 @@ namespace T2Xpert
                 ip_pars.m_FecMode = 0;
 
                 // Set ip-pars
-                if (_tsOut.SetIpPars(ip_pars) != DTAPI_RESULT.OK)
+                if (_tsOut.SetIpPars(ip_pars) != DTAPI_RESULT.DTAPI_OK)
                     return;
 
-                if (_tsOut.SetTxMode(17, 1) != DTAPI_RESULT.OK)
+                if (_tsOut.SetTxMode(17, 1) != DTAPI_RESULT.DTAPI_OK)
                     return;
 
                 // Set max fifo
-                if (_tsOut.SetFifoSizeMax() != DTAPI_RESULT.OK)
+                if (_tsOut.SetFifoSizeMax() != DTAPI_RESULT.DTAPI_OK)
                     return;
 
                 // Clear fifo
-                if (_tsOut.ClearFifo() != DTAPI_RESULT.OK)
+                if (_tsOut.ClearFifo() != DTAPI_RESULT.DTAPI_OK)
                     return;
 
                 // Set bitrate
-                if (_tsOut.SetTsRateBps(_bitrate) != DTAPI_RESULT.OK)
+                if (_tsOut.SetTsRateBps(_bitrate) != DTAPI_RESULT.DTAPI_OK)
                     return;
 
                 // Set transmit control -> Start
-                if (_tsOut.SetTxControl(3) != DTAPI_RESULT.OK)
+                if (_tsOut.SetTxControl(3) != DTAPI_RESULT.DTAPI_OK)
                     return;
                 // Set only after the final start call succeeds.
                 _Inited = true;
@@ -200,7 +200,7 @@ namespace T2Xpert
                     return;
                 // Set bitrate
                 DTAPI_RESULT result = _tsOut.SetTsRateBps(bitrate);
-                if (result != DTAPI_RESULT.OK)
+                if (result != DTAPI_RESULT.DTAPI_OK)
                 {
                     System.Console.WriteLine("SetTsRateBps Error: {0}", result);
                 }
@@ -214,7 +214,7 @@ namespace T2Xpert
                 if (!_Inited)
                     return;
                 DTAPI_RESULT result = _tsOut.Write(buffer, size);
-                if (result != DTAPI_RESULT.OK)
+                if (result != DTAPI_RESULT.DTAPI_OK)
                 {
                     System.Console.WriteLine("UpdWrite Error: {0}", result);
                 }

@@ -1,16 +1,11 @@
-using High5;
 using Microsoft.Research.DynamicDataDisplay;
-using Microsoft.Research.DynamicDataDisplay.Common;
-using Microsoft.Research.DynamicDataDisplay.Common.Auxiliary;
 using Microsoft.Research.DynamicDataDisplay.DataSources;
-using Microsoft.Research.DynamicDataDisplay.Markers.DataSources;
 using Microsoft.Research.DynamicDataDisplay.Navigation;
 using Microsoft.Research.DynamicDataDisplay.PointMarkers;
 using System;
 using System.Windows;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using static High5.Result;
 
 namespace T2Xpert
 {

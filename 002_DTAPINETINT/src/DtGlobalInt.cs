@@ -3,7 +3,7 @@ using DTAPINET;
 
 namespace DTAPINETINT
 {
-    public partial class DtGlobalInt
+    public partial class DtGlobalInt : DtGlobal
     {
         /// <summary>
         /// Scans for hardware functions with the fourth argument of the full overload fixed to
@@ -112,6 +112,14 @@ namespace DTAPINETINT
         unsafe public DTAPI_RESULT VpdFormat(int FormatAs)
         {
             return (DTAPI_RESULT)Dtapi.DtapiInt.DtDeviceIntVpdFormat(m_pDtDeviceInt, FormatAs, false, -1);
+        }
+
+        /// <summary>
+        /// Leaves the native pointers unset, so EepromExclAccess and VpdFormat, which go to the
+        /// native library directly, are not for a device built this way.
+        /// </summary>
+        public DtDeviceInt()
+        {
         }
 
         unsafe public DtDeviceInt(void* pDtDeviceIntDerived) : base(pDtDeviceIntDerived)
