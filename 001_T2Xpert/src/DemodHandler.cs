@@ -420,9 +420,8 @@ namespace T2Xpert
                     Console.WriteLine("SetTunerFrequency failed");
                 }
 
-                // All flags are cleared after retuning. The check below tests the tuning result
-                // again, not the result of clearing.
-                licObj.ClearFlags(-1);
+                // All flags are cleared after retuning.
+                result = licObj.ClearFlags(-1);
 
                 if (result != DTAPI_RESULT.DTAPI_OK)
                 {
@@ -1161,9 +1160,7 @@ namespace T2Xpert
             if (statPlpBlocks)
             {
                 plpInfo.BlocksMax = dtDemodPlpBlocks.m_NumBlocksMax;
-                plpInfo.BlocksMin = dtDemodPlpBlocks.m_NumBlocksMax;
-                // Max and min both come from m_NumBlocksMax here, so the average equals the
-                // maximum.
+                plpInfo.BlocksMin = dtDemodPlpBlocks.m_NumBlocksMin;
                 plpInfo.BlocksAvg = (plpInfo.BlocksMax + plpInfo.BlocksMin) / 2;
                 if (plpInfo.BlocksMax != -1 && plpInfo.BlocksMin != -1)
                 {
