@@ -194,26 +194,12 @@ namespace DTAPINET
         protected virtual void Dispose(bool Flag) { }
     }
 
-    public class DtInpChannel : IDisposable
+    /// <summary>
+    /// What the input, output and demodulator channels share: attaching to a port of a device.
+    /// </summary>
+    public class DtChannel : IDisposable
     {
-        public void DtapiDestroy() { }
-
-        public void Dispose()
-        {
-            Dispose(true);
-            GC.SuppressFinalize(this);
-        }
-
-        protected virtual void Dispose(bool Flag) { }
-    }
-
-    public class DtOutpChannel : IDisposable
-    {
-        // The largest transmit FIFO that SetFifoSizeMax selects.
-        const int MaxFifoSize = 8 * 1024 * 1024;
         bool _attached;
-        int _fifoSize;
-        int _tsRateBps;
 
         public DTAPI_RESULT AttachToPort(DtDevice Device, int Port)
         {
@@ -228,6 +214,26 @@ namespace DTAPINET
         }
 
         public bool IsAttached() => _attached;
+
+        public void DtapiDestroy() { }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        protected virtual void Dispose(bool Flag) { }
+    }
+
+    public class DtInpChannel : DtChannel { }
+
+    public class DtOutpChannel : DtChannel
+    {
+        // The largest transmit FIFO that SetFifoSizeMax selects.
+        const int MaxFifoSize = 8 * 1024 * 1024;
+        int _fifoSize;
+        int _tsRateBps;
 
         public DTAPI_RESULT SetTxControl(int TxControl) => DTAPI_RESULT.DTAPI_OK;
 
@@ -275,19 +281,9 @@ namespace DTAPINET
             TsRate = _tsRateBps;
             return DTAPI_RESULT.DTAPI_OK;
         }
-
-        public void DtapiDestroy() { }
-
-        public void Dispose()
-        {
-            Dispose(true);
-            GC.SuppressFinalize(this);
-        }
-
-        protected virtual void Dispose(bool Flag) { }
     }
 
-    public class DtAdvDemod
+    public class DtAdvDemod : DtChannel
     {
         public const int PARID_LDPCAVGITERMAX = 1;
         public const int PARID_LDPCITERMAX = 2;
@@ -309,22 +305,6 @@ namespace DTAPINET
         public delegate void DtWriteStreamFunc(ref DtStreamSelPars StreamSel, byte[] Data, int Length);
         public delegate void DtOutputRateChangedFunc(ref DtStreamSelPars StreamSel, int Bitrate);
         public delegate void DtWriteMeasFunc(ref DtStreamSelPars StreamSel, DtMeasurement Data);
-
-        bool _attached;
-
-        public DTAPI_RESULT AttachToPort(DtDevice Device, int Port)
-        {
-            _attached = true;
-            return DTAPI_RESULT.DTAPI_OK;
-        }
-
-        public DTAPI_RESULT Detach(int DetachMode)
-        {
-            _attached = false;
-            return DTAPI_RESULT.DTAPI_OK;
-        }
-
-        public bool IsAttached() => _attached;
 
         public DTAPI_RESULT SetRxControl(int RxControl) => DTAPI_RESULT.DTAPI_OK;
 
