@@ -342,20 +342,20 @@ namespace DTAPINET
 
     public class DtPar
     {
-        public int m_ParId;
-        public int m_Value;
+        int _id;
+        int _value;
 
-        public void SetId(int Id) { m_ParId = Id; }
+        public void SetId(int Id) { _id = Id; }
 
-        public void SetValue(int Value) { m_Value = Value; }
+        public void SetValue(int Value) { _value = Value; }
     }
 
     public class DtStatistic
     {
-        public int m_StatisticId;
+        int _id;
         public int[] m_IdXtra = new int[4];
 
-        public void SetId(int Id) { m_StatisticId = Id; }
+        public void SetId(int Id) { _id = Id; }
 
         // A statistic that no device has filled holds no value.
         public DTAPI_RESULT GetValue<T>(ref T Value) where T : struct => DTAPI_RESULT.DTAPI_E_NO_DATA;
