@@ -18,6 +18,7 @@ namespace T2Xpert
         #region Private member variables
 
         private LineGraph _lineGraph;
+        private LineGraph _lineGraph2;
         ObservableDataSource<Point> _pointDataSource1;
         ObservableDataSource<Point> _pointDataSource2;
         private HorizontalAxisTitle _horAxisTitle;
@@ -71,8 +72,11 @@ namespace T2Xpert
             if (_lineGraph != null)
             {
                 _plotter.Children.Remove(_lineGraph);
+                _plotter.Children.Remove(_lineGraph2);
             }
-            _plotter.AddLineGraph(_pointDataSource1, null, new CirclePointMarker { Size = 2.0, Fill = Brushes.DarkBlue }, null);
+            _lineGraph = _plotter.AddLineGraph(_pointDataSource1, null, new CirclePointMarker { Size = 2.0, Fill = Brushes.DarkBlue }, null);
+            // The constellation has no fixed range, so a range left by another chart is dropped.
+            _plotter.Viewport.Restrictions.Clear();
             if (_plotter.Legend != null)
             {
                 _plotter.Children.Remove(_plotter.Legend);
@@ -92,6 +96,7 @@ namespace T2Xpert
             if (_lineGraph != null)
             {
                 _plotter.Children.Remove(_lineGraph);
+                _plotter.Children.Remove(_lineGraph2);
             }
 
             _lineGraph = _plotter.AddLineGraph(_pointDataSource1, Color.FromRgb(25, 25, 112), 1);
@@ -126,10 +131,11 @@ namespace T2Xpert
             if (_lineGraph != null)
             {
                 _plotter.Children.Remove(_lineGraph);
+                _plotter.Children.Remove(_lineGraph2);
             }
 
-            _plotter.AddLineGraph(_pointDataSource1, Color.FromRgb(25, 25, 112), 1);
-            _plotter.AddLineGraph(_pointDataSource2, Color.FromRgb(255, 0, 0), 1);
+            _lineGraph = _plotter.AddLineGraph(_pointDataSource1, Color.FromRgb(25, 25, 112), 1);
+            _lineGraph2 = _plotter.AddLineGraph(_pointDataSource2, Color.FromRgb(255, 0, 0), 1);
 
             // Transfer range -10.5 to 0.5 dB, a span of 11.
             AxisRestriction axisRestriction = new AxisRestriction();
@@ -160,9 +166,10 @@ namespace T2Xpert
             if (_lineGraph != null)
             {
                 _plotter.Children.Remove(_lineGraph);
+                _plotter.Children.Remove(_lineGraph2);
             }
-            _plotter.AddLineGraph(_pointDataSource1, Color.FromRgb(25, 25, 112), 1);
-            _plotter.AddLineGraph(_pointDataSource2, Color.FromRgb(255, 0, 0), 1);
+            _lineGraph = _plotter.AddLineGraph(_pointDataSource1, Color.FromRgb(25, 25, 112), 1);
+            _lineGraph2 = _plotter.AddLineGraph(_pointDataSource2, Color.FromRgb(255, 0, 0), 1);
 
             // Impulse response range -45 to 5 dB, a span of 50.
             AxisRestriction axisRestriction = new AxisRestriction();
