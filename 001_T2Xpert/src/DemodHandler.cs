@@ -1036,41 +1036,44 @@ namespace T2Xpert
                 _demodData.PreBitErrorRate = -1;
             }
 
-            if (statLdpcOk)
+            lock (_demodMutex)
             {
-                _ldpcStatsHistory.Add(dtDemodLdpcStats);
-                if (_ldpcStatsHistory.Count > 1000)
+                if (statLdpcOk)
                 {
-                    _ldpcStatsHistory.RemoveAt(0);
-                }
+                    _ldpcStatsHistory.Add(dtDemodLdpcStats);
+                    if (_ldpcStatsHistory.Count > 1000)
+                    {
+                        _ldpcStatsHistory.RemoveAt(0);
+                    }
 
-                // The frame error rate covers the window from the oldest kept sample to the
-                // current one, up to 1000 samples. Example: 5000 more FEC blocks and 5 more
-                // uncorrectable blocks since the oldest sample give a rate of 0.001.
-                long deltaSuccessfulFrames = (dtDemodLdpcStats.m_FecBlocksCount - _ldpcStatsHistory[0].m_FecBlocksCount);
-                long deltaUnSuccessfulFrames = (dtDemodLdpcStats.m_UncorrFecBlocksCount - _ldpcStatsHistory[0].m_UncorrFecBlocksCount);
-                // A negative delta means the demodulator counters went back, for example after a
-                // relock. The window is then dropped and -1 is shown until a new baseline exists.
-                if (deltaSuccessfulFrames < 0 || deltaUnSuccessfulFrames < 0)
+                    // The frame error rate covers the window from the oldest kept sample to the
+                    // current one, up to 1000 samples. Example: 5000 more FEC blocks and 5 more
+                    // uncorrectable blocks since the oldest sample give a rate of 0.001.
+                    long deltaSuccessfulFrames = (dtDemodLdpcStats.m_FecBlocksCount - _ldpcStatsHistory[0].m_FecBlocksCount);
+                    long deltaUnSuccessfulFrames = (dtDemodLdpcStats.m_UncorrFecBlocksCount - _ldpcStatsHistory[0].m_UncorrFecBlocksCount);
+                    // A negative delta means the demodulator counters went back, for example after a
+                    // relock. The window is then dropped and -1 is shown until a new baseline exists.
+                    if (deltaSuccessfulFrames < 0 || deltaUnSuccessfulFrames < 0)
+                    {
+                        _ldpcStatsHistory.Clear();
+                        _demodData.PostBchFrameErrorRate = -1;
+                    }
+                    else if (deltaSuccessfulFrames > 0)
+                    {
+                        _demodData.PostBchFrameErrorRate = (float)((double)deltaUnSuccessfulFrames / (double)deltaSuccessfulFrames);
+                    }
+                    else
+                    {
+                        // When no new blocks arrived in the window, 0 is shown rather than dividing by
+                        // zero.
+                        _demodData.PostBchFrameErrorRate = 0;
+                    }
+                }
+                else
                 {
                     _ldpcStatsHistory.Clear();
                     _demodData.PostBchFrameErrorRate = -1;
                 }
-                else if (deltaSuccessfulFrames > 0)
-                {
-                    _demodData.PostBchFrameErrorRate = (float)((double)deltaUnSuccessfulFrames / (double)deltaSuccessfulFrames);
-                }
-                else
-                {
-                    // When no new blocks arrived in the window, 0 is shown rather than dividing by
-                    // zero.
-                    _demodData.PostBchFrameErrorRate = 0;
-                }
-            }
-            else
-            {
-                _ldpcStatsHistory.Clear();
-                _demodData.PostBchFrameErrorRate = -1;
             }
 
             var plpInfo = new PlpInfoViewModel();
@@ -1091,19 +1094,22 @@ namespace T2Xpert
                 plpInfo.LDPCMax = dtDemodLdpcStats.m_FecBlocksItMax;
 
                 
-                if (plpInfo.LDPCAvg != -1 && plpInfo.LDPCMin != -1 && plpInfo.LDPCMax != -1)
+                lock (_demodMutex)
                 {
-                    _ldpcHisAvg.Add(plpInfo.LDPCAvg);
-                    _ldpcHisMax.Add(plpInfo.LDPCMax);
-                    _ldpcHisMin.Add(plpInfo.LDPCMin);
-                }
-                // The history lists are trimmed only at exactly 60 entries. This holds them at 59
-                // entries, because each pass adds at most one.
-                if (_ldpcHisAvg.Count == 60)
-                {
-                    _ldpcHisAvg.RemoveAt(0);
-                    _ldpcHisMax.RemoveAt(0);
-                    _ldpcHisMin.RemoveAt(0);
+                    if (plpInfo.LDPCAvg != -1 && plpInfo.LDPCMin != -1 && plpInfo.LDPCMax != -1)
+                    {
+                        _ldpcHisAvg.Add(plpInfo.LDPCAvg);
+                        _ldpcHisMax.Add(plpInfo.LDPCMax);
+                        _ldpcHisMin.Add(plpInfo.LDPCMin);
+                    }
+                    // The history lists are trimmed only at exactly 60 entries. This holds them at 59
+                    // entries, because each pass adds at most one.
+                    if (_ldpcHisAvg.Count == 60)
+                    {
+                        _ldpcHisAvg.RemoveAt(0);
+                        _ldpcHisMax.RemoveAt(0);
+                        _ldpcHisMin.RemoveAt(0);
+                    }
                 }
 
                 float hAvg = 0;
@@ -1111,17 +1117,20 @@ namespace T2Xpert
                 // hMin starts at 1000, so any sample below 1000 replaces it. With an empty history
                 // the value is not used, because the count check below skips it.
                 float hMin = 1000;
-                foreach (float i in _ldpcHisAvg)
+                lock (_demodMutex)
                 {
-                    hAvg += i;
-                }
-                foreach (float i in _ldpcHisMax)
-                {
-                    hMax = i > hMax ? i : hMax;
-                }
-                foreach (float i in _ldpcHisMin)
-                {
-                    hMin = i < hMin ? i : hMin;
+                    foreach (float i in _ldpcHisAvg)
+                    {
+                        hAvg += i;
+                    }
+                    foreach (float i in _ldpcHisMax)
+                    {
+                        hMax = i > hMax ? i : hMax;
+                    }
+                    foreach (float i in _ldpcHisMin)
+                    {
+                        hMin = i < hMin ? i : hMin;
+                    }
                 }
                 if (_ldpcHisAvg.Count != 0)
                 {
@@ -1162,41 +1171,44 @@ namespace T2Xpert
                 plpInfo.BlocksMax = dtDemodPlpBlocks.m_NumBlocksMax;
                 plpInfo.BlocksMin = dtDemodPlpBlocks.m_NumBlocksMin;
                 plpInfo.BlocksAvg = (plpInfo.BlocksMax + plpInfo.BlocksMin) / 2;
-                if (plpInfo.BlocksMax != -1 && plpInfo.BlocksMin != -1)
+                lock (_demodMutex)
                 {
-                    _blocksHisAvg.Add(plpInfo.BlocksAvg);
-                    _blocksHisMin.Add(plpInfo.BlocksMin);
-                    _blocksHisMax.Add(plpInfo.BlocksMax);
-                }
-                if (_blocksHisAvg.Count == 60)
-                {
-                    _blocksHisAvg.RemoveAt(0);
-                    _blocksHisMin.RemoveAt(0);
-                    _blocksHisMax.RemoveAt(0);
-                }
+                    if (plpInfo.BlocksMax != -1 && plpInfo.BlocksMin != -1)
+                    {
+                        _blocksHisAvg.Add(plpInfo.BlocksAvg);
+                        _blocksHisMin.Add(plpInfo.BlocksMin);
+                        _blocksHisMax.Add(plpInfo.BlocksMax);
+                    }
+                    if (_blocksHisAvg.Count == 60)
+                    {
+                        _blocksHisAvg.RemoveAt(0);
+                        _blocksHisMin.RemoveAt(0);
+                        _blocksHisMax.RemoveAt(0);
+                    }
 
-                int hAvg = 0;
-                int hMax = 0;
-                int hMin = 1000;
-                foreach (int i in _blocksHisAvg)
-                {
-                    hAvg += i;
-                }
-                foreach (int i in _blocksHisMax)
-                {
-                    hMax = i > hMax ? i : hMax;
-                }
-                foreach (int i in _blocksHisMin)
-                {
-                    hMin = i < hMin ? i : hMin;
-                }
-                if (_blocksHisAvg.Count != 0)
-                {
-                    // This is integer division, so the block history average is truncated.
-                    // Example: a sum of 599 over 60 samples gives 9.
-                    plpInfo.BlocksHisAvg = hAvg / _blocksHisAvg.Count;
-                    plpInfo.BlocksHisMax = hMax;
-                    plpInfo.BlocksHisMin = hMin;
+                    int hAvg = 0;
+                    int hMax = 0;
+                    int hMin = 1000;
+                    foreach (int i in _blocksHisAvg)
+                    {
+                        hAvg += i;
+                    }
+                    foreach (int i in _blocksHisMax)
+                    {
+                        hMax = i > hMax ? i : hMax;
+                    }
+                    foreach (int i in _blocksHisMin)
+                    {
+                        hMin = i < hMin ? i : hMin;
+                    }
+                    if (_blocksHisAvg.Count != 0)
+                    {
+                        // This is integer division, so the block history average is truncated.
+                        // Example: a sum of 599 over 60 samples gives 9.
+                        plpInfo.BlocksHisAvg = hAvg / _blocksHisAvg.Count;
+                        plpInfo.BlocksHisMax = hMax;
+                        plpInfo.BlocksHisMin = hMin;
+                    }
                 }
             }
 
