@@ -1774,7 +1774,7 @@ namespace T2Xpert
             Console.WriteLine("bitrate {0}", bitrate);
 
             // TSRateBps=0 is reported if mer tranfer curve data stream is selected
-            if (!_demodData.IsT2miEnabled)
+            if (bitrate > 0 && !_demodData.IsT2miEnabled)
             {
                 // lock udp rate to TS rate
                 _dtapiPlusHandler.SetUdpLocalNicBitrate((int)(bitrate * 1.01));
