@@ -225,11 +225,7 @@ namespace WPFTicker {
 
                 try
                 {
-                    // Removals raise no CollectionChanged, so a bound Graph neither redraws nor
-                    // steps its time markers when old samples are trimmed.
-                    _suppressNotification = true;
                     InternalRemoveItem(index);                    
-                    _suppressNotification = false;
                 }
                 finally
                 {

@@ -314,12 +314,13 @@ namespace WPFTicker
         }
 
         /// <summary>
-        /// Every notification redraws and also steps the time markers. Removals raise none, because
-        /// RemoveItem suppresses them.
+        /// Every notification but a removal redraws and also steps the time markers, so trimming
+        /// old samples neither redraws nor steps them.
         /// </summary>
         private void DataValues_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            ObtainPointsForValues();
+            if (e.Action != NotifyCollectionChangedAction.Remove)
+                ObtainPointsForValues();
         }
       
         public ThreadSafeObservableCollection<GraphDataItem> DataValues

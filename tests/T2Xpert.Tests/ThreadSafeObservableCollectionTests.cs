@@ -37,7 +37,7 @@ namespace T2Xpert.Tests
         }
 
         [Fact]
-        public void ARemovalRaisesNoCollectionChanged()
+        public void ARemovalRaisesRemove()
         {
             var values = new Collection { 1, 2 };
             values.Raised.Clear();
@@ -45,7 +45,7 @@ namespace T2Xpert.Tests
             values.RemoveAt(0);
 
             Assert.Equal(new[] { 2 }, values);
-            Assert.Empty(values.Raised);
+            Assert.Equal(NotifyCollectionChangedAction.Remove, Assert.Single(values.Raised));
         }
 
         [Fact]
