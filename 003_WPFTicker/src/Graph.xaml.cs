@@ -61,8 +61,8 @@ namespace WPFTicker
         private List<Line> _timeLines = new List<Line>();
 
         /// <summary>
-        /// Time of the last label shift. MinValue lets the first boundary after a restart shift at
-        /// once.
+        /// Time of the last label shift. A fresh start sets it to the half hour its labels were
+        /// computed from, so the next boundary shifts them.
         /// </summary>
         private DateTime _lastLabelTimeUpdate;
         #endregion fields
@@ -224,7 +224,7 @@ namespace WPFTicker
                         lblTimeSeries3.Content = _initalTime.AddMinutes(-30.0f).ToShortTimeString();
                         lblTimeSeries4.Content = _initalTime.ToShortTimeString();
                         lblTimeSeries5.Content = _initalTime.AddMinutes(30.0f).ToShortTimeString();
-                        _lastLabelTimeUpdate = DateTime.MinValue;
+                        _lastLabelTimeUpdate = _initalTime;
                     }
 
                     // if we reach the 30 minute boundary, do shifting event.
@@ -243,8 +243,8 @@ namespace WPFTicker
                     }
 
                     // The 25-minute gap lets only the first sample in each window shift the
-                    // labels.
-                    if (flagShift && ((DateTime.Now - _lastLabelTimeUpdate) > TimeSpan.FromMinutes(25)))
+                    // labels; a fresh start's own sample does not, as its labels are already current.
+                    if (flagShift && !_isFirstSample && ((DateTime.Now - _lastLabelTimeUpdate) > TimeSpan.FromMinutes(25)))
                     {
                         // Each label takes its right neighbour's text and the two right ones are
                         // recomputed. The offset returns to zero, so the labels go back to their
@@ -301,7 +301,7 @@ namespace WPFTicker
                     // Base positions must match the Canvas.Left values in Graph.xaml.
                     Canvas.SetLeft(lblTimeSeries0, 2 - _timeLabelOffset);
                     Canvas.SetLeft(lblTimeSeries1, 62 - _timeLabelOffset);
-                    Canvas.SetLeft(lblTimeSeries2, 120 - _timeLabelOffset);
+                    Canvas.SetLeft(lblTimeSeries2, 122 - _timeLabelOffset);
                     Canvas.SetLeft(lblTimeSeries3, 182 - _timeLabelOffset);
                     Canvas.SetLeft(lblTimeSeries4, 242 - _timeLabelOffset);
                    Canvas.SetLeft(lblTimeSeries5, 302 - _timeLabelOffset);
