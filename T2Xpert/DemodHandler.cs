@@ -365,7 +365,7 @@ namespace T2Xpert
                     Console.WriteLine("SetRxControl failed");
                 }
 
-                if (licObj.GetTsRateBps(1, ref tsRateBps) != DTAPI_RESULT.DTAPI_OK)
+                if (licObj.GetTsRateBps(PLP_TS_STREAM_ID, ref tsRateBps) != DTAPI_RESULT.DTAPI_OK)
                 {
                     Console.WriteLine("GetTsRateBps failed");
                 }
@@ -433,7 +433,7 @@ namespace T2Xpert
                     Console.WriteLine("SetRxControl failed");
                 }
 
-                if (licObj.GetTsRateBps(1, ref tsRateBps) != DTAPI_RESULT.DTAPI_OK)
+                if (licObj.GetTsRateBps(PLP_TS_STREAM_ID, ref tsRateBps) != DTAPI_RESULT.DTAPI_OK)
                 {
                     Console.WriteLine("GetTsRateBps failed");
                 }
@@ -487,7 +487,7 @@ namespace T2Xpert
                     return;
                 }
 
-                if (licObj.CloseStream(1) != DTAPI_RESULT.DTAPI_OK)
+                if (licObj.CloseStream(PLP_TS_STREAM_ID) != DTAPI_RESULT.DTAPI_OK)
                 {
                     Console.WriteLine("CloseStream failed");
                 }
@@ -1541,9 +1541,8 @@ namespace T2Xpert
             DateTime lastIRFlush = new DateTime(0);
             DateTime lastQamFlush = new DateTime(0);
 
-            // Index 1 of EventArray is taken to be the exit event. Any other signal, here the
-            // new-item event, triggers a redraw pass.
-            while (WaitHandle.WaitAny(_syncEventsGraph.EventArray) != 1)
+            // Any signal but the exit event, here the new-item event, triggers a redraw pass.
+            while (WaitHandle.WaitAny(_syncEventsGraph.EventArray) != SyncEvents.EXIT_THREAD)
             {
                 var now = DateTime.Now;
 
@@ -1694,7 +1693,7 @@ namespace T2Xpert
             int localFifoFree;
             int localFifoLoad;
             // The 10 ms timeout lets the loop poll the FIFO even when no event is signalled.
-            while (WaitHandle.WaitAny(_syncEventsUdp.EventArray, 10) != 1)
+            while (WaitHandle.WaitAny(_syncEventsUdp.EventArray, 10) != SyncEvents.EXIT_THREAD)
             {
                 if (_isUdpEnabled)
                 {
@@ -1753,7 +1752,7 @@ namespace T2Xpert
             _blocksHisMin.Clear();
             _blocksHisMax.Clear();
 
-            while (WaitHandle.WaitAny(_syncEventsCapture.EventArray, 10) != 1)
+            while (WaitHandle.WaitAny(_syncEventsCapture.EventArray, 10) != SyncEvents.EXIT_THREAD)
             {
                 // Statistics are read about once per second. The 10 ms wait only keeps the loop
                 // responsive to the exit event.

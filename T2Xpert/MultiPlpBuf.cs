@@ -11,8 +11,7 @@ namespace T2Xpert
     public class SyncEvents
     {
         /// <summary>
-        /// These are indices into EventArray and match what WaitHandle.WaitAny returns. They must
-        /// stay in step with the order the array is filled below.
+        /// These are indices into EventArray and match what WaitHandle.WaitAny returns.
         /// </summary>
         public const int NEW_ITEM = 0;
         public const int EXIT_THREAD = 1;
@@ -29,8 +28,8 @@ namespace T2Xpert
             _exitThreadEvent = new ManualResetEvent(false);
 
             _eventArray = new WaitHandle[2];
-            _eventArray[0] = _newItemEvent;
-            _eventArray[1] = _exitThreadEvent;
+            _eventArray[NEW_ITEM] = _newItemEvent;
+            _eventArray[EXIT_THREAD] = _exitThreadEvent;
         }
 
         /// <summary>
