@@ -1688,7 +1688,6 @@ namespace T2Xpert
         {
             byte[] localData = new byte[1048576];
             int chunk;
-            int udpFifoFree;
             int udpFifoLoad;
             int localFifoFree;
             int localFifoLoad;
