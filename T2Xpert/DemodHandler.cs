@@ -1060,7 +1060,7 @@ namespace T2Xpert
                     }
                     else if (deltaSuccessfulFrames > 0)
                     {
-                        _demodData.PostBchFrameErrorRate = (float)((double)deltaUnSuccessfulFrames / (double)deltaSuccessfulFrames);
+                        _demodData.PostBchFrameErrorRate = (float)((double)deltaUnSuccessfulFrames / deltaSuccessfulFrames);
                     }
                     else
                     {
@@ -1087,7 +1087,7 @@ namespace T2Xpert
                 // that count is 0, so the division never runs on zero.
                 if (dtDemodLdpcStats.m_FecBlocksCount1 > 0)
                 {
-                    avg = ((float)dtDemodLdpcStats.m_FecBlocksItCount) / ((float)dtDemodLdpcStats.m_FecBlocksCount1);
+                    avg = (float)dtDemodLdpcStats.m_FecBlocksItCount / dtDemodLdpcStats.m_FecBlocksCount1;
                 }
                 plpInfo.LDPCAvg = avg;
                 plpInfo.LDPCMin = dtDemodLdpcStats.m_FecBlocksItMin;

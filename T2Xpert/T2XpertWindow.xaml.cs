@@ -320,7 +320,7 @@ namespace T2Xpert
 
         private void FreqValueChanged(object sender, System.EventArgs e)
         {
-            Properties.Settings.Default.Frequency = (decimal)(_freqMHz.Value * 1000000);
+            Properties.Settings.Default.Frequency = _freqMHz.Value * 1000000;
             _dec.SetFrequency((long)(_freqMHz.Value * 1000000));
 
         }

@@ -209,7 +209,7 @@ namespace WPFTicker
 
                     }
 
-                    Double timeLineWidth = container.ActualWidth / (double)8;
+                    Double timeLineWidth = container.ActualWidth / 8;
                     // Samples between two time lines: 30 / 2 = 15 at a width of 240.
                     int tickToReset = (int)(timeLineWidth / xSamplePos);
                     if (_isFirstSample)
@@ -267,11 +267,11 @@ namespace WPFTicker
                         // drifting since the last boundary. At minute 47, _timePoint = 47 % 15 + 1
                         // = 3 (6 px) and the label offset = 17 * 2 = 34 px. The factor 2 equals
                         // xSamplePos only at a width of 240.
-                        _timePoint = (int)((DateTime.Now).Minute % tickToReset);
+                        _timePoint = DateTime.Now.Minute % tickToReset;
                         _timePoint += 1;                       
 
                         // shifting the time lines all at once
-                        _timeLabelOffset = ((int)((DateTime.Now).Minute % 30) * 2);
+                        _timeLabelOffset = (DateTime.Now.Minute % 30) * 2;
                         _isFirstSample = false;
                     }
                     else
@@ -279,12 +279,12 @@ namespace WPFTicker
                         // After tickToReset steps the lines have moved one full spacing, so
                         // wrapping to 1 continues the motion: 28, 30, then 2 px, which looks the
                         // same as 32.
-                        _timePoint = (_timePoint + 1 > tickToReset) ? _timePoint = 1 : _timePoint + 1;
+                        _timePoint = (_timePoint + 1 > tickToReset) ? 1 : _timePoint + 1;
                         // Labels keep sliding until the next boundary shift resets them.
                         _timeLabelOffset += xSamplePos;
                     }
 
-                    double timeTickOffset = xSamplePos * ((double)_timePoint);
+                    double timeTickOffset = xSamplePos * _timePoint;
                     double timeAccumulate = 0.0f;
                     foreach (var timeLine in _timeLines)
                     {
