@@ -977,8 +977,7 @@ namespace T2Xpert
             // The raw RF level is offset by 488 and scaled by ten before display. Example: a raw
             // value of 188 becomes (188 - 488) / 10 = -30.0. When the statistic cannot be read,
             // -100 is shown instead.
-            float rflevfloat = (rflevel - 488) / 10f;
-            _demodData.RFLevel = (res == DTAPI_RESULT.DTAPI_OK) ? rflevfloat : -100;
+            _demodData.RFLevel = (res == DTAPI_RESULT.DTAPI_OK) ? (rflevel - 488) / 10f : -100;
 
             int snr = 0;
             res = statArray[(int)IDX.SNR].GetValue(ref snr);
@@ -1418,9 +1417,8 @@ namespace T2Xpert
                 }
 
                 // Common PLP
-                PlpIdInfo selectedPlp = null;
+                PlpIdInfo selectedPlp = _demodData.PlpIdList.Find(p => p.PlpId == _demodData.CurrentPlpId);
                 PlpIdInfo commonPlp = null;
-                selectedPlp = _demodData.PlpIdList.Find(p => p.PlpId == _demodData.CurrentPlpId);
                 if (selectedPlp != null)
                 {
                     commonPlp = _demodData.PlpIdList.Find(c => c.GroupId == selectedPlp.GroupId && c.Type == DTAPI.PLP_COMMON);

@@ -107,11 +107,10 @@ namespace T2Xpert
 
                 DataContext = _dec.DemodData;
 
-                double b17 = 1.7;
                 string[] bandwidthlist;
                 // 1.7 is formatted with the current culture, so it may show a decimal comma;
                 // BandwidthSelectionChanged maps index 0 to 1 instead of parsing this text.
-                string stringb17 = String.Format(CultureInfo.CurrentCulture, "      {0:0.0}", b17);
+                string stringb17 = String.Format(CultureInfo.CurrentCulture, "      {0:0.0}", 1.7);
                 if (_dec._supports10MHz)
                 {
                     bandwidthlist = new string[] { stringb17, "      5", "      6", "      7", "      8", "      10" };

@@ -90,7 +90,7 @@ namespace WPFTicker
         private void GraphLoaded(object sender, RoutedEventArgs e)
         {
 
-            Line newLine = new Line();
+            Line newLine;
             double[] scaleLimits = { 1.0f, 2.0f, 5.0f, 10.0f, 20.0f, 50.0f };
             for (int lineCount = 0; lineCount < scaleLimits.Length; lineCount++)
             {
