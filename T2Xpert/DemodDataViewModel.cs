@@ -62,7 +62,7 @@ namespace T2Xpert
         private string _p1;
         private string _l1Pre;
         private string _l1Post;
-        private float _freqOffSet;
+        private float _freqOffset;
         private float _sampleOffset;
         private float _cn;
         private long _l1PreErrors;
@@ -106,7 +106,7 @@ namespace T2Xpert
         /// </summary>
         public string[] GuardStr = new[] { "1/128", "1/32", "1/16", "19/256", "1/8", "19/128", "1/4" };
         public string[] ModStr = new[] { "BPSK", "QPSK", "16QAM", "64QAM", "256QAM" };
-        public string[] Paprstr = new[] { "None", "ACE", "TR", "ACE+TR" };
+        public string[] PaprStr = new[] { "None", "ACE", "TR", "ACE+TR" };
 
         public event EventHandler AntennaPowerSettingChanged;
         public event EventHandler MerTransferGraphSettingChanged;
@@ -645,10 +645,10 @@ namespace T2Xpert
 
         public float FreqOffset
         {
-            get { return _freqOffSet; }
+            get { return _freqOffset; }
             set
             {
-                _freqOffSet = value;
+                _freqOffset = value;
                 OnPropertyChanged("FreqOffset");
             }
         }

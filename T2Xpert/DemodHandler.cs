@@ -82,7 +82,7 @@ namespace T2Xpert
         private SyncEvents _syncEventsCapture;
         private SyncEvents _syncEventsUdp;
         private SyncEvents _syncEventsGraph;
-        private NicOutpHandler _dtapiPlusHandler;
+        private NicOutpHandler _nicOutpHandler;
         private int _bandwidth;
         private long _freq;
         private T2XpertWindow _window;
@@ -116,12 +116,12 @@ namespace T2Xpert
             _syncEventsUdp = new SyncEvents();
             _syncEventsGraph = new SyncEvents();
 
-            _dtapiPlusHandler = new NicOutpHandler();
+            _nicOutpHandler = new NicOutpHandler();
             _dvbDec = new DvbDec();
 
             _demodData.MergeCommonPlpSettingChanged += new EventHandler(MergeCommonPlpSettingChangedEventHandler);
             _demodData.AntennaPowerSettingChanged += new EventHandler(AntennaPowerSettingChangedEventHandler);
-            _demodData.T2MiSettingChanged += new EventHandler(T2MiSettingChangedChangedHandler);
+            _demodData.T2MiSettingChanged += new EventHandler(T2MiSettingChangedHandler);
             _demodData.MerTransferGraphSettingChanged += new EventHandler(MerTransferGraphSettingChangedHandler);
             _demodData.PlpMuteSettingChanged += new EventHandler(PlpMuteSettingChangedEventHandler);
             _demodData.ForceT2LiteSettingChanged += new EventHandler(ForceT2LiteSettingChangedEventHandler);
@@ -137,7 +137,7 @@ namespace T2Xpert
             DtGlobal.DtapiHwFuncScan(hwFuncDescArray.Length, ref hwFuncCount, hwFuncDescArray);
 
             _hwDemodFuncs.Clear();
-            var enumerator = 1;
+            var adaptorNumber = 1;
             for (int i = 0; i < hwFuncCount; i++)
             {
                 if ((hwFuncDescArray[i].m_Flags & DTAPI.CAP_RX_DVBT2) == DTAPI.CAP_RX_DVBT2 &&
@@ -146,9 +146,9 @@ namespace T2Xpert
                 {
                     string dtapiString = "";
                     DtGlobal.DtapiDtHwFuncDesc2String(hwFuncDescArray[i], 0, ref dtapiString, 256);
-                    _demodData.AdaptorList.Add(enumerator.ToString(CultureInfo.InvariantCulture) + ": " + dtapiString);
+                    _demodData.AdaptorList.Add(adaptorNumber.ToString(CultureInfo.InvariantCulture) + ": " + dtapiString);
                     _hwDemodFuncs.Add(hwFuncDescArray[i]);
-                    enumerator += 1;
+                    adaptorNumber += 1;
                 }
             }
         }
@@ -186,16 +186,16 @@ namespace T2Xpert
 
                 if (value == true)
                 {
-                    _dtapiPlusHandler.StartUdpLocalNic(_demodData.IPaddress, _demodData.Port);
+                    _nicOutpHandler.StartUdpLocalNic(_demodData.IPaddress, _demodData.Port);
                 }
                 else
                 {
-                    _dtapiPlusHandler.StopUdpLocalNic();
+                    _nicOutpHandler.StopUdpLocalNic();
                 }
 
                 if (_demodData.IsT2miEnabled)
                 {
-                    _dtapiPlusHandler.SetUdpLocalNicBitrate((int)(_demodData.T2miRate * 1.01));
+                    _nicOutpHandler.SetUdpLocalNicBitrate((int)(_demodData.T2miRate * 1.01));
                 }
 
                 this._isUdpEnabled = value;
@@ -374,7 +374,7 @@ namespace T2Xpert
             if (tsRateBps > 0 && !_demodData.IsT2miEnabled)
             {
                 // lock udp rate to TS rate
-                _dtapiPlusHandler.SetUdpLocalNicBitrate((int)(tsRateBps * 1.01));
+                _nicOutpHandler.SetUdpLocalNicBitrate((int)(tsRateBps * 1.01));
             }
         }
 
@@ -443,7 +443,7 @@ namespace T2Xpert
             if (tsRateBps > 0 && !_demodData.IsT2miEnabled)
             {
                 // lock udp rate to TS rate
-                _dtapiPlusHandler.SetUdpLocalNicBitrate((int)(tsRateBps * 1.01));
+                _nicOutpHandler.SetUdpLocalNicBitrate((int)(tsRateBps * 1.01));
             }
         }
 
@@ -820,12 +820,12 @@ namespace T2Xpert
             Console.WriteLine("Using dtAPI version {0}.{1}.{2}.{3}", versions[0], versions[1], versions[2],
                 versions[3]);
             Console.WriteLine("firmware version {0}", device.FirmwareVersion());
-            _dtapiPlusHandler.Attach();
+            _nicOutpHandler.Attach();
 
             // Enable UDP if requested
             if (IsUdpBroadcasting)
             {
-                _dtapiPlusHandler.StartUdpLocalNic(_demodData.IPaddress, _demodData.Port);
+                _nicOutpHandler.StartUdpLocalNic(_demodData.IPaddress, _demodData.Port);
             }
 
             _udpThread = new Thread(UdpThread);
@@ -871,9 +871,9 @@ namespace T2Xpert
                 licObj.Detach(DTAPI.ATTACH_ACTIVE);
             }
 
-            if (_dtapiPlusHandler != null)
+            if (_nicOutpHandler != null)
             {
-                _dtapiPlusHandler.Detach();
+                _nicOutpHandler.Detach();
             }
         }
 
@@ -917,8 +917,8 @@ namespace T2Xpert
             // CPU load is process CPU time used since the previous sample divided by elapsed wall
             // time and by core count. Example: 400 ms of CPU over a 1000 ms interval on 4 cores
             // gives 0.1, shown as 10 %.
-            var cpuUsedMS = (cpu - _lastCpu) / interval / Environment.ProcessorCount;
-            _demodData.CpuLoad = (float)(cpuUsedMS * 100);
+            var cpuLoad = (cpu - _lastCpu) / interval / Environment.ProcessorCount;
+            _demodData.CpuLoad = (float)(cpuLoad * 100);
             _lastCpu = cpu;
 
             int idx = _demodData.CurrentPlpId;
@@ -1297,7 +1297,7 @@ namespace T2Xpert
                 _demodData.GuardInterval = _demodData.GuardStr[dtDemodL1Data.m_L1Pre.m_GuardInterval];
                 _demodData.PilotPattern = "PP" + dtDemodL1Data.m_L1Pre.m_PilotPattern.ToString();
                 _demodData.L1Modulation = _demodData.ModStr[dtDemodL1Data.m_L1Pre.m_L1Modulation];
-                _demodData.PAPR = _demodData.Paprstr[dtDemodL1Data.m_L1Pre.m_Papr];
+                _demodData.PAPR = _demodData.PaprStr[dtDemodL1Data.m_L1Pre.m_Papr];
                 _demodData.NumT2Frames = dtDemodL1Data.m_L1Pre.m_NumT2Frames;
                 _demodData.NumDataSymbols = dtDemodL1Data.m_L1Pre.m_NumDataSyms;
                 _demodData.T2VersionRaw = dtDemodL1Data.m_L1Pre.m_T2Version;
@@ -1696,9 +1696,9 @@ namespace T2Xpert
                 {
                     // Write locally buffered data into the local nic output FIFO
                     // Determine locally buffered data level
-                    localFifoLoad = _dtapiPlusHandler.GetFifoLoad();
+                    localFifoLoad = _nicOutpHandler.GetFifoLoad();
                     // Determine local fifo free size
-                    localFifoFree = _dtapiPlusHandler.GetFifoSize() - localFifoLoad;
+                    localFifoFree = _nicOutpHandler.GetFifoSize() - localFifoLoad;
                     // Reserve 1M bytes space for data from dtapilocalnic.
                     localFifoFree = localFifoFree - 1048576;
 
@@ -1717,7 +1717,7 @@ namespace T2Xpert
                     {
                         chunk = Math.Min(chunk, localData.Length);
                         _udpFifo.Read(localData, 0, chunk);
-                        _dtapiPlusHandler.WriteUdpLocalNic(localData, chunk);
+                        _nicOutpHandler.WriteUdpLocalNic(localData, chunk);
                         localFifoFree -= chunk;
                         udpFifoLoad = _udpFifo.LoadFlat();
                         chunk = Math.Min(localFifoFree, udpFifoLoad);
@@ -1773,7 +1773,7 @@ namespace T2Xpert
             if (bitrate > 0 && !_demodData.IsT2miEnabled)
             {
                 // lock udp rate to TS rate
-                _dtapiPlusHandler.SetUdpLocalNicBitrate((int)(bitrate * 1.01));
+                _nicOutpHandler.SetUdpLocalNicBitrate((int)(bitrate * 1.01));
             }
         }
 
@@ -1861,7 +1861,7 @@ namespace T2Xpert
             }
         }
 
-        private void T2MiSettingChangedChangedHandler(object sender, EventArgs e)
+        private void T2MiSettingChangedHandler(object sender, EventArgs e)
         {
             if (_demodData.IsT2miEnabled == true)
             {

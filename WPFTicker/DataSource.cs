@@ -15,7 +15,7 @@ namespace WPFTicker {
     /// <typeparam name="T"></typeparam>
     public class ThreadSafeObservableCollection<T> : ObservableCollection<T>
     {
-        #region FIeld(s)
+        #region Field(s)
 
         Dispatcher _dispatcher;
         /// <summary>
@@ -59,7 +59,7 @@ namespace WPFTicker {
         /// </summary>
         /// <param name="index"></param>
         /// <param name="item"></param>
-        private void EditInsertItem(int index, T item)
+        private void InternalInsertItem(int index, T item)
         {
             base.InsertItem(index, item);
         }
@@ -169,7 +169,7 @@ namespace WPFTicker {
                  _lock.EnterWriteLock();
                  try
                  {
-                     EditInsertItem(index, item);
+                     InternalInsertItem(index, item);
                  }
                  finally
                  {

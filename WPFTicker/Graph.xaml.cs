@@ -57,7 +57,7 @@ namespace WPFTicker
         /// Pixels the time labels have slid left since the last half-hour shift.
         /// </summary>
         private double _timeLabelOffset = 0.0f;
-        private DateTime _initalTime;
+        private DateTime _initialTime;
         private List<Line> _timeLines = new List<Line>();
 
         /// <summary>
@@ -217,14 +217,14 @@ namespace WPFTicker
                         // Rounds down to the last half hour and keeps the seconds. 14:47:12
                         // becomes 14:30:12, giving labels 12:30 to 15:00.
                         int timeMinuteRemainder = (DateTime.Now.Minute) % 30;
-                        _initalTime = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, DateTime.Now.Hour, DateTime.Now.Minute - timeMinuteRemainder, DateTime.Now.Second);
-                        lblTimeSeries0.Content = _initalTime.AddMinutes(-120.0f).ToShortTimeString();
-                        lblTimeSeries1.Content = _initalTime.AddMinutes(-90.0f).ToShortTimeString();
-                        lblTimeSeries2.Content = _initalTime.AddMinutes(-60.0f).ToShortTimeString();
-                        lblTimeSeries3.Content = _initalTime.AddMinutes(-30.0f).ToShortTimeString();
-                        lblTimeSeries4.Content = _initalTime.ToShortTimeString();
-                        lblTimeSeries5.Content = _initalTime.AddMinutes(30.0f).ToShortTimeString();
-                        _lastLabelTimeUpdate = _initalTime;
+                        _initialTime = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, DateTime.Now.Hour, DateTime.Now.Minute - timeMinuteRemainder, DateTime.Now.Second);
+                        lblTimeSeries0.Content = _initialTime.AddMinutes(-120.0f).ToShortTimeString();
+                        lblTimeSeries1.Content = _initialTime.AddMinutes(-90.0f).ToShortTimeString();
+                        lblTimeSeries2.Content = _initialTime.AddMinutes(-60.0f).ToShortTimeString();
+                        lblTimeSeries3.Content = _initialTime.AddMinutes(-30.0f).ToShortTimeString();
+                        lblTimeSeries4.Content = _initialTime.ToShortTimeString();
+                        lblTimeSeries5.Content = _initialTime.AddMinutes(30.0f).ToShortTimeString();
+                        _lastLabelTimeUpdate = _initialTime;
                     }
 
                     // if we reach the 30 minute boundary, do shifting event.
@@ -233,12 +233,12 @@ namespace WPFTicker
                     // Several samples fall inside each window.
                     if (DateTime.Now.Minute > 28 && DateTime.Now.Minute < 32)
                     {
-                        _initalTime = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, DateTime.Now.Hour, 30, DateTime.Now.Second);
+                        _initialTime = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, DateTime.Now.Hour, 30, DateTime.Now.Second);
                         flagShift = true;
                     }
                     else if (DateTime.Now.Minute < 2)
                     {
-                        _initalTime = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, DateTime.Now.Hour, 0, DateTime.Now.Second);
+                        _initialTime = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, DateTime.Now.Hour, 0, DateTime.Now.Second);
                         flagShift = true;
                     }
 
@@ -253,8 +253,8 @@ namespace WPFTicker
                         lblTimeSeries1.Content = lblTimeSeries2.Content;
                         lblTimeSeries2.Content = lblTimeSeries3.Content;
                         lblTimeSeries3.Content = lblTimeSeries4.Content;
-                        lblTimeSeries4.Content = _initalTime.ToShortTimeString();
-                        lblTimeSeries5.Content = _initalTime.AddMinutes(30.0f).ToShortTimeString();
+                        lblTimeSeries4.Content = _initialTime.ToShortTimeString();
+                        lblTimeSeries5.Content = _initialTime.AddMinutes(30.0f).ToShortTimeString();
                         _timeLabelOffset = 0.0f;
                         _timePoint = 0;
                         _lastLabelTimeUpdate = DateTime.Now;

@@ -10,15 +10,15 @@ namespace WPFTicker
     public static class WPFControlThreadingExtensions
     {
         /// <summary>
-        /// Runs dotIt on the dispatcher's thread and blocks the caller until it finishes. On that
+        /// Runs action on the dispatcher's thread and blocks the caller until it finishes. On that
         /// thread it runs directly.
         /// </summary>
-        public static void InvokeIfRequired(this Dispatcher disp, Action dotIt, DispatcherPriority priority)
+        public static void InvokeIfRequired(this Dispatcher disp, Action action, DispatcherPriority priority)
         {
             if (disp.Thread != Thread.CurrentThread)
-                disp.Invoke(priority, dotIt);
+                disp.Invoke(priority, action);
             else
-                dotIt();
+                action();
         }
     }
 }
