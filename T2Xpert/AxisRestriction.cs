@@ -1,6 +1,4 @@
 using System.Windows;
-using Microsoft.Research.DynamicDataDisplay.PointMarkers;
-using Microsoft.Research.DynamicDataDisplay.Navigation;
 
 namespace T2Xpert
 {

@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Windows;
 using System.ComponentModel;
-using DTAPINET;
 using T2Xpert.Properties;
 using WPFTicker;
 

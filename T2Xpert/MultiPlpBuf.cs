@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Threading;
 using DTAPINET;
-using DVBDECWRAPPER;
 namespace T2Xpert
 {
     /// <summary>

@@ -1,12 +1,3 @@
-using Microsoft.Research.DynamicDataDisplay;
-using Microsoft.Research.DynamicDataDisplay.DataSources;
-using Microsoft.Research.DynamicDataDisplay.Navigation;
-using Microsoft.Research.DynamicDataDisplay.PointMarkers;
-using System;
-using System.Windows;
-using System.Windows.Media.Effects;
-using System.Windows.Threading;
-
 namespace T2Xpert
 {
     /// <summary>

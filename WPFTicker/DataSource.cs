@@ -5,7 +5,6 @@ namespace WPFTicker {
     using System.Collections.Specialized;
     using System.Linq;
     using System.Threading;
-    using System.Windows;
     using System.Windows.Threading;
 
     /// <summary>

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Windows;
 using System.Windows.Media;
-using System.Windows.Threading;
 using System.Windows.Controls;
 using System.Windows.Shapes;
 
