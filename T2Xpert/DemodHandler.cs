@@ -1912,7 +1912,7 @@ namespace T2Xpert
             ChangePlpForDecoding(_demodData.CurrentPlpId);
         }
 
-        private void PlpMuteSettingChangedEventHandler(object sender, System.EventArgs e)
+        private void PlpMuteSettingChangedEventHandler(object sender, EventArgs e)
         {
             lock (_demodMutex)
             {

@@ -186,7 +186,7 @@ namespace T2Xpert
             }
         }
 
-        private void T2XpertWindowClosed(object sender, System.EventArgs e)
+        private void T2XpertWindowClosed(object sender, EventArgs e)
         {
             if (_isLogEnabled)
             {
@@ -277,7 +277,7 @@ namespace T2Xpert
                 {
                     // Entries after index 0 are whole numbers padded with spaces, which int.Parse
                     // accepts through its default whitespace handling.
-                    Properties.Settings.Default.Bandwidth = int.Parse((string)_bandwidth.SelectedValue, System.Globalization.CultureInfo.InvariantCulture);
+                    Properties.Settings.Default.Bandwidth = int.Parse((string)_bandwidth.SelectedValue, CultureInfo.InvariantCulture);
                 }
                 _dec.Close();
                 _dec.Open((long)(_freqMHz.Value * 1000000), _selectedDevice, Properties.Settings.Default.Bandwidth);
@@ -293,7 +293,7 @@ namespace T2Xpert
         /// The same logic as SubcarrierOptionClick, so the value box and the check box each apply
         /// the current state.
         /// </summary>
-        private void SubcarrierValueChanged(object sender, System.EventArgs e)
+        private void SubcarrierValueChanged(object sender, EventArgs e)
         {
             if (_constellationSubCarrierOption.IsChecked.Value)
             {
@@ -317,7 +317,7 @@ namespace T2Xpert
             }
         }
 
-        private void FreqValueChanged(object sender, System.EventArgs e)
+        private void FreqValueChanged(object sender, EventArgs e)
         {
             Properties.Settings.Default.Frequency = _freqMHz.Value * 1000000;
             _dec.SetFrequency((long)(_freqMHz.Value * 1000000));

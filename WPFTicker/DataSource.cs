@@ -123,7 +123,7 @@ namespace WPFTicker {
                     _dispatcher.InvokeIfRequired(() =>
                     {
                         OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
-                    }, System.Windows.Threading.DispatcherPriority.DataBind);
+                    }, DispatcherPriority.DataBind);
                 }
             }
 
@@ -146,7 +146,7 @@ namespace WPFTicker {
                 {
                     _lock.ExitWriteLock();
                 }
-            }, System.Windows.Threading.DispatcherPriority.DataBind);
+            }, DispatcherPriority.DataBind);
         }
 
         /// <summary>

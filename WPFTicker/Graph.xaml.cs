@@ -101,7 +101,7 @@ namespace WPFTicker
                 newLine.Y1 = container.ActualHeight - container.ActualHeight * ((Math.Log(scaleLimits[lineCount]) / Math.Log(50)));
                 newLine.X2 = container.ActualWidth;
                 newLine.Y2 = container.ActualHeight - container.ActualHeight * ((Math.Log(scaleLimits[lineCount]) / Math.Log(50)));
-                // slight shift to bring into line with 0, bug 4 fix.
+                // slight shift to bring into line with 0.
                 if (lineCount == 5) {
                     newLine.Y1 += 2;
                     newLine.Y2 += 2;
