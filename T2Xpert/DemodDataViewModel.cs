@@ -586,7 +586,7 @@ namespace T2Xpert
                     T2miRateBackGround = "Red";
                     // This text remains after the overflow is cleared, because the false branch
                     // restores only the background.
-                    T2miRateToolTip = string.Format(CultureInfo.CurrentCulture, "T2MI rate too low");
+                    T2miRateToolTip = "T2MI rate too low";
                 }
                 else T2miRateBackGround = "LightBlue";
             }
