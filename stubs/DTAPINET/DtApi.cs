@@ -10,7 +10,7 @@ using System.Net;
 
 namespace Dtapi
 {
-    // The native objects that 002_DTAPINETINT points into; nothing stands behind them here.
+    // The native objects that DTAPINETINT points into; nothing stands behind them here.
     public struct DtDeviceInt { }
     public struct DtInpChannelInt { }
     public struct DtOutpChannelInt { }
